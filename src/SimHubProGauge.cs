@@ -1,0 +1,61 @@
+using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using System.Security.Cryptography;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Markup;
+using System.Windows.Threading;
+using GameReaderCommon;
+using HidSharp;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using SimHub.Plugins;
+using SimHub.Plugins.DataPlugins.ShakeItV3;
+using SimHub.Plugins.Options;
+using SimHub.Plugins.OutputPlugins.Dash.TemplatingCommon;
+using SimHub.Plugins.OutputPlugins.GraphicalDash.NCalcDedicatedEngine;
+using SimHub.Plugins.Styles;
+using SimHub.Plugins.UI;
+using SimHubProGauge;
+
+namespace SimHubProGauge
+{
+    /// <summary>
+    /// The settings screen tests Speed points on output 1 and any other kind on output 0.
+    /// </summary>
+    public enum ProGaugeKind
+    {
+        Rpm,
+        Speed
+    }
+
+    /// <summary>
+    /// Stored by name in JSON, so renaming a member breaks saved settings, while reordering or
+    /// appending members is harmless.
+    /// </summary>
+    [JsonConverter (typeof (StringEnumConverter))]
+    public enum RelayMode
+    {
+        Off,
+        WithSimHub,
+        WhileGameRunning,
+        Property
+    }
+
+    [JsonConverter (typeof (StringEnumConverter))]
+    public enum SmallGaugeSource
+    {
+        FuelLevel,
+        FuelPercent,
+        WaterTemperature,
+        OilTemperature,
+        OilPressure,
+        TurboBar,
+        TurboPercent,
+        Throttle,
+        Brake,
+        Clutch,
+        CustomProperty
+    }
+}
