@@ -6,17 +6,6 @@ using SimHub.Plugins.OutputPlugins.Dash.GLCDTemplating;
 
 namespace SimHubProGauge
 {
-    /// <summary>
-    /// What drives the relay.
-    /// </summary>
-    public enum RelayMode
-    {
-        Off,
-        WithSimHub,
-        WhileGameRunning,
-        Property
-    }
-
     /// <summary>Settings of the on/off relay output.</summary>
     public class ProGaugeRelaySettings : NotifyBase
     {

@@ -16,12 +16,8 @@ using HidSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SimHub.Plugins;
-using SimHub.Plugins.DataPlugins.ShakeItV3;
-using SimHub.Plugins.Options;
 using SimHub.Plugins.OutputPlugins.Dash.TemplatingCommon;
-using SimHub.Plugins.OutputPlugins.GraphicalDash.NCalcDedicatedEngine;
 using SimHub.Plugins.Styles;
-using SimHub.Plugins.UI;
 using System;
 using System.Collections.Generic;
 
@@ -166,7 +162,7 @@ namespace SimHubProGauge
             {
                 plugin.TestOutput (
                     selected,
-                    calibration.Kind == ProGaugeKind.Speed ? 1u : 0u,
+                    calibration.Kind == ProGaugeKind.Speed ? 1 : 0,
                     calibration.Ppm);
             }
             else if (point is ProGaugeSmallGaugePoint smallGauge)

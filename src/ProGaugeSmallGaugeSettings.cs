@@ -10,24 +10,6 @@ using SimHub.Plugins.OutputPlugins.Dash.GLCDTemplating;
 namespace SimHubProGauge
 {
     /// <summary>
-    /// The source feeding one small gauge.
-    /// </summary>
-    public enum SmallGaugeSource
-    {
-        FuelLevel,
-        FuelPercent,
-        WaterTemperature,
-        OilTemperature,
-        OilPressure,
-        TurboBar,
-        TurboPercent,
-        Throttle,
-        Brake,
-        Clutch,
-        CustomProperty
-    }
-
-    /// <summary>
     /// One of the six small pointer gauges. Its 0-100% needle range is mapped by a
     /// five-point calibration curve onto DAC values.
     /// </summary>

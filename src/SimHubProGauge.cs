@@ -11,12 +11,8 @@ using HidSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using SimHub.Plugins;
-using SimHub.Plugins.DataPlugins.ShakeItV3;
-using SimHub.Plugins.Options;
 using SimHub.Plugins.OutputPlugins.Dash.TemplatingCommon;
-using SimHub.Plugins.OutputPlugins.GraphicalDash.NCalcDedicatedEngine;
 using SimHub.Plugins.Styles;
-using SimHub.Plugins.UI;
 using SimHubProGauge;
 
 namespace SimHubProGauge
