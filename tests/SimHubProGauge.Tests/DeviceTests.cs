@@ -51,7 +51,7 @@ namespace SimHubProGauge.Tests
                 boards.Plug(other);
                 Assert.True(connected.TryTake(out var second, 5000));
                 Assert.Equal(2, second.FirmwareVersion);
-                Assert.Equal(0, connected.Count);
+                Assert.Empty(connected);
 
                 boards.PullOut(board);
                 Assert.True(disconnected.TryTake(out var gone, 5000));
