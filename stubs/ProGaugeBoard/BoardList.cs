@@ -2,7 +2,6 @@
 // no way to add a device list of one's own, so Install puts this one in place of DeviceList.Local
 // by reflection: this is the only way to the code here that enumerates boards.
 using System.Collections.Generic;
-using System.Linq;
 using HidSharp;
 
 namespace ProGaugeBoard

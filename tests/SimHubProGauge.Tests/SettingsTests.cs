@@ -7,7 +7,7 @@ namespace SimHubProGauge.Tests
 {
     public class SettingsTests
     {
-        /// <summary>The settings store is keyed per plug-in by the host; this one has no other part.</summary>
+        /// <summary>ReadCommonSettings and SaveCommonSettings are called on a plug-in; this one does nothing else.</summary>
         sealed class Plugin : IPlugin
         {
             public PluginManager PluginManager { get; set; }
