@@ -73,7 +73,8 @@ namespace SimHubProGauge
             if (value < 0 || output < 0 || output >= ProGaugeProtocol.OutputCount) return;
 
             lock (sync) pending[output] = Math.Min(value, ProGaugeProtocol.MaxOutputValue(output));
-            signal.Set();
+            // After Dispose the signal is closed, and a late value is dropped.
+            try { signal.Set(); } catch (ObjectDisposedException) { }
         }
 
         /// <summary>Queues a whole frame, skipping channels marked -1.</summary>
@@ -86,7 +87,7 @@ namespace SimHubProGauge
                     if (values[i] >= 0) pending[i] = Math.Min(values[i], ProGaugeProtocol.MaxOutputValue(i));
                 }
             }
-            signal.Set();
+            try { signal.Set(); } catch (ObjectDisposedException) { }
         }
 
         /// <summary>Returns all gauges to zero, leaving the relay untouched.</summary>
@@ -242,12 +243,12 @@ namespace SimHubProGauge
         public void Dispose()
         {
             // Only a device that opened and did not fault gets the zero frame. A second Dispose
-            // finds running already false.
+            // finds running already false and the signal already closed.
             bool wasRunning = running;
             running = false;
             // The writer is woken so it exits without waiting out its 1 s timeout. It is joined
             // before writing so the zero frame does not interleave with a writer frame.
-            signal.Set();
+            try { signal.Set(); } catch (ObjectDisposedException) { }
             worker?.Join(1000);
 
             if (wasRunning && FirmwareOk)

@@ -63,9 +63,20 @@ namespace SimHubProGauge
                 if (selected != null)
                 {
                     selected.CalibrationMode = false;
+                    selected.PropertyChanged -= Selected_PropertyChanged;
                 }
 
                 plugin.SaveSettings ();
+            };
+
+            // Showing the screen again restores the handler that Unloaded dropped, once.
+            Loaded += (s, e) =>
+            {
+                if (selected != null)
+                {
+                    selected.PropertyChanged -= Selected_PropertyChanged;
+                    selected.PropertyChanged += Selected_PropertyChanged;
+                }
             };
 
             UpdateEmptyState ();
