@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using GameReaderCommon;
 using Newtonsoft.Json;
 using SimHub.Plugins.OutputPlugins.Dash.GLCDTemplating;
 

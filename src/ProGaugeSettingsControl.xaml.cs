@@ -1,23 +1,10 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.ComponentModel;
-using System.Data;
-using System.Runtime.CompilerServices;
 using System.Collections.Specialized;
-using System.Security.Cryptography;
-using System.Windows.Markup;
-using System.Windows.Threading;
-using System.Security.AccessControl;
-using GameReaderCommon;
-using HidSharp;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Converters;
-using SimHub.Plugins;
 using SimHub.Plugins.OutputPlugins.Dash.TemplatingCommon;
-using SimHub.Plugins.Styles;
 using System;
 using System.Collections.Generic;
 

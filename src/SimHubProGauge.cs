@@ -1,19 +1,5 @@
-using System.Runtime.CompilerServices;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Markup;
-using System.Windows.Threading;
-using GameReaderCommon;
-using HidSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using SimHub.Plugins;
-using SimHub.Plugins.OutputPlugins.Dash.TemplatingCommon;
-using SimHub.Plugins.Styles;
-using SimHubProGauge;
 
 namespace SimHubProGauge
 {
