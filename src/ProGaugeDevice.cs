@@ -109,7 +109,7 @@ namespace SimHubProGauge
         {
             // The reply is read as byte 0 report ID, byte 1 echoed command and byte 2 version.
             var response = new byte[Math.Max(hidDevice.GetMaxInputReportLength(), 3)];
-            var request = new byte[4];
+            var request = new byte[ProGaugeProtocol.SlotSize];
             request[0] = ProGaugeProtocol.CmdReadVersion;
 
             // Up to three requests are sent, each with a 600 ms window. A 300 ms read timeout ends

@@ -109,19 +109,19 @@ namespace SimHubProGauge
                 if (controller.CalibrationMode)
                 {
                     // The calibration page owns the gauges; only the relay follows its setting.
-                    device.Queue(8, relay ? 1 : 0);
+                    device.Queue(ProGaugeProtocol.RelayOutput, relay ? 1 : 0);
                 }
                 else
                 {
                     // Logical outputs: indexes 0-7 are the gauges, 8 is the relay.
-                    var commands = new int[9];
-                    commands[8] = relay ? 1 : 0;
+                    var commands = new int[ProGaugeProtocol.OutputCount];
+                    commands[ProGaugeProtocol.RelayOutput] = relay ? 1 : 0;
 
                     // A disabled gauge never reads a source and is driven to zero.
                     var rpmGauge = controller.Rpm;
                     var speedGauge = controller.Speed;
-                    commands[0] = running && rpmGauge.Enabled ? rpmGauge.PpmFor(rpm, speed) : 0;
-                    commands[1] = running && speedGauge.Enabled ? speedGauge.PpmFor(rpm, speed) : 0;
+                    commands[ProGaugeProtocol.RpmOutput] = running && rpmGauge.Enabled ? rpmGauge.PpmFor(rpm, speed) : 0;
+                    commands[ProGaugeProtocol.SpeedOutput] = running && speedGauge.Enabled ? speedGauge.PpmFor(rpm, speed) : 0;
 
                     foreach (var gauge in controller.SmallGauges)
                     {

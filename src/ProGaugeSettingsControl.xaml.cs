@@ -160,7 +160,7 @@ namespace SimHubProGauge
             {
                 plugin.TestOutput (
                     selected,
-                    calibration.Kind == ProGaugeKind.Speed ? 1 : 0,
+                    calibration.Kind == ProGaugeKind.Speed ? ProGaugeProtocol.SpeedOutput : ProGaugeProtocol.RpmOutput,
                     calibration.Ppm);
             }
             else if (point is ProGaugeSmallGaugePoint smallGauge)

@@ -178,11 +178,11 @@ namespace SimHubProGauge
         /// <summary>
         /// Clamped to 0–4095, the same limit MaxDac reports to the UI.
         /// </summary>
-        public int Dac { get => dac; set => Set(ref dac, Math.Max(0, Math.Min(4095, value))); }
+        public int Dac { get => dac; set => Set(ref dac, Math.Max(0, Math.Min(ProGaugeProtocol.MaxDacValue, value))); }
 
         [JsonIgnore] public string PercentLabel => Percent + "%";
         [JsonIgnore] public string ValueLabel { get => valueLabel; set => Set(ref valueLabel, value); }
-        [JsonIgnore] public int MaxDac => 4095;
+        [JsonIgnore] public int MaxDac => ProGaugeProtocol.MaxDacValue;
         [JsonIgnore] public int Output { get; internal set; }
     }
 }
