@@ -12,13 +12,12 @@ namespace SimHubProGauge
 
         public object Convert (object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            bool isEnabled = value is bool && (bool)value;
-            return isEnabled ? 1 : 0;
+            return value is bool isEnabled && isEnabled ? 1 : 0;
         }
 
         public object ConvertBack (object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            return value is int && (int)value == 1;
+            return value is int index && index == 1;
         }
     }
 }

@@ -72,7 +72,7 @@ namespace SimHubProGauge
                         // invariant culture, so "1.5" works in any locale; anything else gives
                         // null.
                         if (bool.TryParse(s, out var b2)) return b2 ? 1 : 0;
-                        return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var r) ? r : (double?)null;
+                        return double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var r) ? r : null;
                     default: return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
